@@ -164,8 +164,8 @@ public static class LauncherUpdater
         {
             response.EnsureSuccessStatusCode();
             long? total = response.Content.Headers.ContentLength;
-            await using (var input = await response.Content.ReadAsStreamAsync())
-            await using (var output = File.Create(zipPath))
+            using (var input = await response.Content.ReadAsStreamAsync())
+            using (var output = File.Create(zipPath))
             {
                 byte[] buffer = new byte[81920];
                 long readTotal = 0;
@@ -187,13 +187,13 @@ public static class LauncherUpdater
         {
             string actualHash;
             using (var hashStream = File.OpenRead(zipPath))
-                actualHash = Convert.ToHexString(SHA256.HashData(hashStream));
+                actualHash = BitConverter.ToString(SHA256.Create().ComputeHash(hashStream)).Replace("-", "");
             if (!string.Equals(actualHash, remote.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 throw new Exception("Update package checksum does not match version.json");
         }
 
         SetUi(statusLabel, progressBar, "Extracting update...", 80);
-        ZipFile.ExtractToDirectory(zipPath, extractDir, true);
+        ZipFile.ExtractToDirectory(zipPath, extractDir);
 
         string sourceRoot = extractDir;
         string[] children = Directory.GetFileSystemEntries(extractDir);
