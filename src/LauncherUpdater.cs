@@ -210,6 +210,7 @@ public static class LauncherUpdater
         string batPath = Path.Combine(tempRoot, "apply_update.bat");
         string script = BuildUpdateBatch(Process.GetCurrentProcess().Id, sourceDir, appDir, Path.Combine(appDir, "ValneRel.exe"));
         File.WriteAllText(batPath, script, Encoding.ASCII);
+        File.WriteAllText(Path.Combine(tempRoot, "exclude.txt"), ".config", Encoding.ASCII);
 
         Process.Start(new ProcessStartInfo
         {
