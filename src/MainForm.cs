@@ -14,7 +14,7 @@ public class MainForm : Form
 
     public MainForm()
     {
-        Text = "ValneRel " + LauncherUpdater.GetLocalVersion();
+        Text = "ValneRel";
         Width = 600;
         Height = 360;
         var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(10) };
