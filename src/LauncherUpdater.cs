@@ -209,7 +209,7 @@ public static class LauncherUpdater
         SetUi(statusLabel, progressBar, "Preparing installer...", 90);
         string batPath = Path.Combine(tempRoot, "apply_update.bat");
         string script = BuildUpdateBatch(Process.GetCurrentProcess().Id, sourceDir, appDir, Path.Combine(appDir, "ValneRel.exe"));
-        File.WriteAllText(batPath, script, Encoding.ASCII);
+        File.WriteAllText(batPath, script, new UTF8Encoding(false));
         File.WriteAllText(Path.Combine(tempRoot, "exclude.txt"), ".config", Encoding.ASCII);
 
         Process.Start(new ProcessStartInfo
@@ -240,6 +240,7 @@ public static class LauncherUpdater
 
         var sb = new StringBuilder();
         sb.AppendLine("@echo off");
+        sb.AppendLine("chcp 65001 >nul");
         sb.AppendLine("setlocal");
         sb.AppendLine(":waitloop");
         sb.AppendLine($"tasklist /FI \"PID eq {pid}\" | find \"{pid}\" >nul");

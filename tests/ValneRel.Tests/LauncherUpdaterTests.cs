@@ -95,7 +95,7 @@ public class LauncherUpdaterTests : IDisposable
     [Fact]
     public async Task ApplyUpdateAsync_DownloadsUnpacksAndWritesBatch()
     {
-        byte[] zip = Zip("ValneRel/ValneRel.exe");
+        byte[] zip = Zip("Обновление/ValneRel.exe");
         files["update.zip"] = zip;
         var remote = new LauncherUpdater.RemoteVersionInfo { Version = "9.0.0", Url = baseUrl + "update.zip", Sha256 = Sha256(zip).ToLowerInvariant() };
         var label = new Label();
@@ -112,7 +112,7 @@ public class LauncherUpdaterTests : IDisposable
             Assert.True(bar.Value >= 90);
             Assert.NotEqual("", label.Text);
             string appDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
-            Assert.Contains($"robocopy \"{Path.Combine(dir, "extract", "ValneRel")}\" \"{appDir}\"",
+            Assert.Contains($"robocopy \"{Path.Combine(dir, "extract", "Обновление")}\" \"{appDir}\"",
                 File.ReadAllText(Path.Combine(dir, "apply_update.bat")));
             Assert.Equal(".config", File.ReadAllText(Path.Combine(dir, "exclude.txt")));
         }
