@@ -106,10 +106,10 @@ public static class HelperMethods
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             foreach (System.Text.RegularExpressions.Match m in simpleMatches)
             {
-                string path2 = m.Groups[1].Value.Replace(@"\\", @"\");
-                if (Directory.Exists(path2) &&
-                    !paths.Contains(path2, StringComparer.OrdinalIgnoreCase))
-                    paths.Add(path2);
+                string path = m.Groups[1].Value.Replace(@"\\", @"\");
+                if (Directory.Exists(path) &&
+                    !paths.Contains(path, StringComparer.OrdinalIgnoreCase))
+                    paths.Add(path);
             }
         }
         catch { }
